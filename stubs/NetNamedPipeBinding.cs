@@ -49,10 +49,10 @@ public class PipeTransportBindingElement : TcpTransportBindingElement
         protected override TChannel OnCreateChannel(EndpointAddress address, Uri via)
         {
             int port;
-            string path = (via ?? address.Uri).AbsolutePath;
-            if (!_ports.TryGetValue(path, out port))
-                throw new EndpointNotFoundException($"No pipe listens at {via ?? address.Uri}.");
-            return _inner.CreateChannel(address, TcpUri(path, port));
+            var pipe = via ?? address.Uri;
+            if (!_ports.TryGetValue(pipe.AbsolutePath, out port))
+                throw new EndpointNotFoundException($"No pipe listens at {pipe}.");
+            return _inner.CreateChannel(address, TcpUri(pipe.AbsolutePath, port));
         }
 
         protected override void OnOpen(TimeSpan timeout) => _inner.Open(timeout);

@@ -45,10 +45,9 @@ namespace System.ServiceModel.Routing
             if (filter == null)
                 throw new EndpointNotFoundException($"No filter matches {message.Headers.To}.");
             var endpoint = table[filter].First();
-            var request = message.CreateBufferedCopy(int.MaxValue).CreateMessage();
-            request.Headers.To = endpoint.Address.Uri;
+            message.Headers.To = endpoint.Address.Uri;
             using (var factory = new ChannelFactory<IRequestReplyRouter>(endpoint.Binding, endpoint.Address))
-                return factory.CreateChannel().ProcessRequest(request);
+                return factory.CreateChannel().ProcessRequest(message);
         }
     }
 }
