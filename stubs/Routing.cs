@@ -2,6 +2,7 @@
 // endpoint's own contract, ignores filter priorities and keeps its first target for good, so it
 // cannot route here. This one forwards each request to the endpoint of the first filter that
 // matches, checked from the highest priority down.
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel.Channels;
@@ -36,6 +37,10 @@ namespace System.ServiceModel.Routing
 
     public class RoutingService : IRequestReplyRouter
     {
+        // One channel per target, kept open: Mono's TCP listener can miss a connection that comes
+        // in while it starts its next accept, so a new connection for every request would hang.
+        private static readonly ConcurrentDictionary<ServiceEndpoint, IRequestReplyRouter> _targets = new ConcurrentDictionary<ServiceEndpoint, IRequestReplyRouter>();
+
         public Message ProcessRequest(Message message)
         {
             var table = OperationContext.Current.Host.Description.Behaviors.Find<RoutingBehavior>().Configuration.FilterTable;
@@ -46,8 +51,7 @@ namespace System.ServiceModel.Routing
                 throw new EndpointNotFoundException($"No filter matches {message.Headers.To}.");
             var endpoint = table[filter].First();
             message.Headers.To = endpoint.Address.Uri;
-            using (var factory = new ChannelFactory<IRequestReplyRouter>(endpoint.Binding, endpoint.Address))
-                return factory.CreateChannel().ProcessRequest(message);
+            return _targets.GetOrAdd(endpoint, e => new ChannelFactory<IRequestReplyRouter>(e.Binding, e.Address).CreateChannel()).ProcessRequest(message);
         }
     }
 }
