@@ -15,7 +15,7 @@ public class ProgramTests
     [Fact]
     public void RouterProgramSendsEachRequestToTheNextHost()
     {
-        using (var terminal = new Terminal("002_WCFRoutingPlus/bin/Debug/net48/WCFRoutingPlus.exe"))
+        using (var terminal = new Terminal("WCFRoutingPlus/bin/Debug/net48/WCFRoutingPlus.exe"))
         {
             terminal.WaitFor("Terminate", 1);
             for (int i = 1; i <= 11; i++)
@@ -37,7 +37,7 @@ public class ProgramTests
         port.Start();
         try
         {
-            using (var terminal = new Terminal("002_WCFRoutingPlus/bin/Debug/net48/WCFRoutingPlus.exe"))
+            using (var terminal = new Terminal("WCFRoutingPlus/bin/Debug/net48/WCFRoutingPlus.exe"))
             {
                 Assert.True(terminal.Exited);
                 Assert.DoesNotContain("Request came from", terminal.Output);
@@ -49,7 +49,7 @@ public class ProgramTests
     [Fact]
     public void ConfiguredRouterProgramRepliesUntilAKey()
     {
-        using (var terminal = new Terminal("003_Test/bin/Debug/net48/Test.exe"))
+        using (var terminal = new Terminal("Test/bin/Debug/net48/Test.exe"))
         {
             terminal.WaitFor(@"Request came from : \S+\s+[A-Z]{7,13}\s", 3);
             terminal.Send("q");
