@@ -10,15 +10,15 @@ namespace Test
         static void Main(string[] args)
         {
             // starting WCF services
-            using (ServiceHost ch = new ServiceHost(typeof(Jotter)))
+            using (ServiceHost jotterHost = new ServiceHost(typeof(Jotter)))
             {
                 // The notes host opens before the router so the router has a live target on the
                 // first forwarded call; the endpoints come from the application configuration.
-                ch.Open();
+                jotterHost.Open();
                 EndpointAddress ea = new EndpointAddress("net.pipe://localhost/router");
-                using (ServiceHost sh = new ServiceHost(typeof(RoutingService)))
+                using (ServiceHost routerHost = new ServiceHost(typeof(RoutingService)))
                 {
-                    sh.Open();
+                    routerHost.Open();
                     // The proxy targets the router address rather than the notes service, so every
                     // call passes through routing.
                     IJotter proxy = ChannelFactory<IJotter>.CreateChannel(

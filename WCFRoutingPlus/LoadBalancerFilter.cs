@@ -11,7 +11,7 @@
         internal class LoadBalancerFilter : MessageFilter
         {
             private static int _numberOfRejections = 0;
-            private static int _Index = 0;
+            private static int _index = 0;
             private static int _numberOfEndpoints;
      
             /// <summary>
@@ -23,15 +23,15 @@
                 set { _numberOfEndpoints = value; }
             }
     
-            public override bool Match(Message mesage)
+            public override bool Match(Message message)
             {
                 var isMatch = true;
-                // Rejects one filter for each step _Index has advanced, then accepts and moves the
+                // Rejects one filter for each step _index has advanced, then accepts and moves the
                 // turn on.
-                if (_numberOfRejections >= _Index)
+                if (_numberOfRejections >= _index)
                 {
                     isMatch = true;
-                    _Index++;
+                    _index++;
                     _numberOfRejections = 0;
                 }
                 else
@@ -40,8 +40,8 @@
                     _numberOfRejections++;
                 }
                 // Wraps the turn so the next message is accepted by the first filter again.
-                if (_Index >= _numberOfEndpoints)
-                    _Index = 0;
+                if (_index >= _numberOfEndpoints)
+                    _index = 0;
                 return isMatch;
             }
             public override bool Match(MessageBuffer buffer)
