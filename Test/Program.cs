@@ -15,14 +15,13 @@ namespace Test
                 // The notes host opens before the router so the router has a live target on the
                 // first forwarded call; the endpoints come from the application configuration.
                 jotterHost.Open();
-                EndpointAddress ea = new EndpointAddress("net.pipe://localhost/router");
                 using (ServiceHost routerHost = new ServiceHost(typeof(RoutingService)))
                 {
                     routerHost.Open();
                     // The proxy targets the router address rather than the notes service, so every
                     // call passes through routing.
                     IJotter proxy = ChannelFactory<IJotter>.CreateChannel(
-                        new NetNamedPipeBinding(), ea);
+                        new NetNamedPipeBinding(), new EndpointAddress("net.pipe://localhost/router"));
 
                     // sending messages and getting responses
                     while (!Console.KeyAvailable)

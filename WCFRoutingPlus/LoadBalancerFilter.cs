@@ -46,7 +46,6 @@
             }
             public override bool Match(MessageBuffer buffer)
             {
-                var message = buffer.CreateMessage();
                 return true;
             }
         }

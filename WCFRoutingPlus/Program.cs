@@ -1,9 +1,7 @@
     using System;
     using System.Collections.Generic;
-    using System.Linq;
     using System.ServiceModel;
     using System.ServiceModel.Description;
-    using System.ServiceModel.Dispatcher;
     using WcfRouting;
     using System.ServiceModel.Routing;
     
@@ -25,7 +23,7 @@
                     hostList.Add(new ServiceHost(typeof(Jotter)));
                 }
     
-                hostList.ToList().ForEach(x =>
+                hostList.ForEach(x =>
                 {
                     x.AddServiceEndpoint(typeof(IJotter), new NetNamedPipeBinding(), $"net.pipe://localHost/services/HostEndPoint{++index}");
                     x.Open();
@@ -54,17 +52,15 @@
                         LoadBalancerFilter.EndpointsNumber = maxHostNumber;
                         serverEndpoints.ForEach(x =>
                         {
-                            MessageFilterTable<IEnumerable<ServiceEndpoint>> filterTable = config.FilterTable;
                             // Priorities run from the host count down to 1, so every filter has a
                             // distinct priority and they are checked in list order.
-                            filterTable.Add(new LoadBalancerFilter(), new ServiceEndpoint[] { x } , index--);
+                            config.FilterTable.Add(new LoadBalancerFilter(), new ServiceEndpoint[] { x } , index--);
                         });
     
                         routingServiceHost.Description.Behaviors.Add(new RoutingBehavior(config));
-                        ServiceDebugBehavior debug = routingServiceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
                         // A ServiceHost adds this behavior by default, so Find does not return
                         // null here.
-                        debug.IncludeExceptionDetailInFaults = true;
+                        routingServiceHost.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
                         routingServiceHost.Open();
     
                         var channel = ChannelFactory<IJotter>.CreateChannel(new NetTcpBinding(), new EndpointAddress(endpointAddress));
