@@ -74,7 +74,8 @@ public class ProgramTests
 
         public string Output { get { lock (_output) return _output.ToString(); } }
 
-        public bool Exited => _process.WaitForExit(30000);
+        // After Main returns, Mono at times waits over 40 s for an idle thread-pool worker to retire.
+        public bool Exited => _process.WaitForExit(90000);
 
         public void WaitFor(string pattern, int count)
         {
