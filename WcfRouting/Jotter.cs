@@ -22,7 +22,7 @@ namespace WcfRouting
             int rndLength = _rdm.Next(7, 14);
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < rndLength; i++)
-                sb.Append((char)_rdm.Next(65, 90));
+                sb.Append((char)_rdm.Next(65, 91));
 
             // OperationContext.Current is set only while WCF dispatches a call, so this works only
             // inside a service operation.
