@@ -74,8 +74,9 @@
                     }
                     hostList.ForEach(x => x.Close());
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine(ex.Message);
                     // Abort rather than Close after a failure, since Close can throw again on
                     // faulted hosts.
                     hostList.ForEach(x => x.Abort());
